@@ -318,7 +318,7 @@ public sealed class LicenseServiceClient : ILicenseServiceClient {
 					info => info.ModuleId,
 					(id, info) => id,
 					EqualityComparer<int>.Default)
-				.ToList();
+				.Distinct().ToList();
 
 			if (moduleIdsWithConnections.Count == moduleIds.Length) {
 				Log.LogDebug("Using existing connections for modules " + ModuleIdsToString(moduleIds));
