@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Brarovo.Common;
-using Brarovo.Common.DependencyInjection;
 using Brarovo.Common.Localization;
 using Brarovo.Common.Services.DeliveryServices.Restrictions;
 using Brarovo.Data;

@@ -17,6 +17,16 @@ namespace Brarovo.Framework.Common
         }
     }
 
+    /// <summary>
+    /// Hands out log4net loggers.
+    /// </summary>
+    public sealed class LogFactory
+    {
+        public static LogFactory Instance { get; } = new LogFactory();
+
+        public log4net.ILog GetLogger(Type type) => log4net.LogManager.GetLogger(type);
+    }
+
     public class Pair<T1, T2>
     {
         public Pair(T1 first, T2 second)
