@@ -593,6 +593,12 @@ namespace IpcServiceFramework.Client
                         continue;
                     }
 
+                    if (handlerPart is Delegate typedAction)
+                    {
+                        typedAction.DynamicInvoke(convertedArgument);
+                        continue;
+                    }
+
                     throw new InvalidOperationException("<< Suitable exception text here, telling the user to shout at the maintainer >>");
                 }
             }
