@@ -42,19 +42,38 @@ namespace IpcServiceFramework.IO
     }
 
     /// <summary>
-    /// Reads one framed record a call, and not a byte beyond it.
+    /// Reads or writes framed records on a stream, which it closes when disposed unless told to leave it open.
     /// </summary>
-    public sealed class IpcReader : IDisposable
+    public abstract class IpcStreamAccess : IDisposable
     {
-        private readonly Stream _stream;
-        private readonly IIpcMessageSerializer _serializer;
+        protected readonly Stream _stream;
+        protected readonly IIpcMessageSerializer _serializer;
         private readonly bool _leaveOpen;
 
-        public IpcReader(Stream stream, IIpcMessageSerializer serializer, bool leaveOpen = false)
+        protected IpcStreamAccess(Stream stream, IIpcMessageSerializer serializer, bool leaveOpen)
         {
             _stream = stream ?? throw new ArgumentNullException(nameof(stream));
             _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
             _leaveOpen = leaveOpen;
+        }
+
+        public void Dispose()
+        {
+            if (!_leaveOpen)
+            {
+                _stream.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reads one framed record a call, and not a byte beyond it.
+    /// </summary>
+    public sealed class IpcReader : IpcStreamAccess
+    {
+        public IpcReader(Stream stream, IIpcMessageSerializer serializer, bool leaveOpen = false)
+            : base(stream, serializer, leaveOpen)
+        {
         }
 
         /// <exception cref="EndOfStreamException">The stream ended.</exception>
@@ -90,30 +109,16 @@ namespace IpcServiceFramework.IO
 
             return buffer;
         }
-
-        public void Dispose()
-        {
-            if (!_leaveOpen)
-            {
-                _stream.Dispose();
-            }
-        }
     }
 
     /// <summary>
     /// Writes one framed record a call, in one write.
     /// </summary>
-    public sealed class IpcWriter : IDisposable
+    public sealed class IpcWriter : IpcStreamAccess
     {
-        private readonly Stream _stream;
-        private readonly IIpcMessageSerializer _serializer;
-        private readonly bool _leaveOpen;
-
         public IpcWriter(Stream stream, IIpcMessageSerializer serializer, bool leaveOpen = false)
+            : base(stream, serializer, leaveOpen)
         {
-            _stream = stream ?? throw new ArgumentNullException(nameof(stream));
-            _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
-            _leaveOpen = leaveOpen;
         }
 
         public async Task WriteAsync(IpcRecord record, CancellationToken cancellationToken = default)
@@ -125,14 +130,6 @@ namespace IpcServiceFramework.IO
             body.CopyTo(frame, IpcFrame.HeaderLength);
             await _stream.WriteAsync(frame, 0, frame.Length, cancellationToken).ConfigureAwait(false);
             await _stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-        }
-
-        public void Dispose()
-        {
-            if (!_leaveOpen)
-            {
-                _stream.Dispose();
-            }
         }
     }
 }

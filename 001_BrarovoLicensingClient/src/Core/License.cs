@@ -12,18 +12,18 @@ namespace Brarovo.Licensing.Core {
 public sealed class License {
 	public const string Xmlns = "urn:brarovo:licensing";
 
-	[DataMember]
-	private List<LicenseModule> Modules = new List<LicenseModule>();
+	[DataMember(Name = "Modules")]
+	private List<LicenseModule> modules = new List<LicenseModule>();
 
-	public bool IsModulePresent(int moduleId) => Modules.Any(m => m.Id == moduleId);
+	public bool IsModulePresent(int moduleId) => modules.Any(m => m.Id == moduleId);
 
 	public Restriction? TryGetRestriction(int moduleId, RestrictionId restrictionId) =>
-		Modules.Where(m => m.Id == moduleId)
+		modules.Where(m => m.Id == moduleId)
 			.SelectMany(m => m.Restrictions)
 			.FirstOrDefault(r => r.Id == (int) restrictionId);
 
 	public override string ToString() =>
-		Modules.Join("; ", m => $"{m.Id}: [{m.Restrictions.Join(", ", r => $"{r.Id}={r.Threshold}")}]");
+		modules.Join("; ", m => $"{m.Id}: [{m.Restrictions.Join(", ", r => $"{r.Id}={r.Threshold}")}]");
 }
 
 [DataContract(Name = "Module", Namespace = License.Xmlns)]

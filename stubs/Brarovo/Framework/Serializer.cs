@@ -31,7 +31,7 @@ namespace Brarovo.Framework.Common.XmlSerialization
         }
 
         private static DataContractSerializer Create<T>(bool useRegisteredTypes) =>
-            new DataContractSerializer(typeof(T), useRegisteredTypes ? EntitiesRegistryBase.Types : new List<Type>());
+            new DataContractSerializer(typeof(T), useRegisteredTypes ? EntitiesRegistryBase.Types : null);
     }
 }
 
