@@ -7,7 +7,7 @@ using Brarovo.Licensing.Core;
 
 namespace Brarovo.Licensing.Client {
 /// <summary>
-/// What the client keeps of the main service's answers: the hashes of the licence and of the restrictions state,
+/// What the client keeps of the main service's answers: the hashes of the license and of the restrictions state,
 /// and the time until which the cached restrictions state may be used.
 /// </summary>
 [DataContract(Namespace = License.Xmlns)]
@@ -112,7 +112,7 @@ public sealed class ConnectionInfo {
 
 	public Guid ConnectionId { get; }
 
-	/// <summary>Granted by the client itself from the licence's limits, not by the main service.</summary>
+	/// <summary>Granted by the client itself from the license's limits, not by the main service.</summary>
 	public bool IsLocal { get; }
 }
 
@@ -138,7 +138,7 @@ public sealed class GetConnectionsResponse {
 }
 
 /// <summary>
-/// The main licence service, which grants and releases connections for all clients.
+/// The main license service, which grants and releases connections for all clients.
 /// </summary>
 public interface IMainLicenseService {
 	/// <param name="requests">Pairs of a request id, kept as the connection id on success, and a module id.</param>

@@ -4,7 +4,7 @@ using Brarovo.Framework.Common.XmlSerialization;
 
 namespace Brarovo.Licensing.Client {
 /// <summary>
-/// The cache of what the client knows about its licence: one value a type.
+/// The cache of what the client knows about its license: one value a type.
 /// </summary>
 public interface ILicenseInformationAccessor {
 	/// <returns>false when nothing is cached for <typeparamref name="T"/>.</returns>
@@ -14,11 +14,14 @@ public interface ILicenseInformationAccessor {
 }
 
 /// <summary>
-/// Keeps each cached type in a file of its own in the licence folder.
+/// Keeps each cached type in a file of its own in the license folder.
 /// </summary>
 public sealed class LicenseInformationAccessor : ILicenseInformationAccessor {
 	public LicenseInformationAccessor(string licenseFolder) {
-		this.licenseFolder = licenseFolder ?? throw new ArgumentNullException(nameof(licenseFolder));
+		if (licenseFolder == null)
+			throw new ArgumentNullException(nameof(licenseFolder));
+
+		this.licenseFolder = licenseFolder;
 	}
 
 	public bool Load<T>(out T value) {

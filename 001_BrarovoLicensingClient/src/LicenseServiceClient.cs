@@ -320,7 +320,7 @@ public sealed class LicenseServiceClient : ILicenseServiceClient {
 					EqualityComparer<int>.Default)
 				.Distinct().ToList();
 
-			if (moduleIdsWithConnections.Count == moduleIds.Length) {
+			if (moduleIdsWithConnections.Count == moduleIds.Distinct().Count()) {
 				Log.LogDebug("Using existing connections for modules " + ModuleIdsToString(moduleIds));
 				return new GetConnectionsResponse(GetConnectionsResponse.ResponseStatus.Success);
 			}

@@ -47,7 +47,7 @@ Console.WriteLine($"Developer sandbox: {client.IsDeveloperSandboxMode()}");
 Console.WriteLine($"Singular connection: {client.GetSingularConnections(ModuleId)}");
 Console.WriteLine($"Plural connection offline: {client.GetPluralConnection(ModuleId, Guid.NewGuid(), isOffline: true)}");
 
-// 6. Sync of connections obtained elsewhere, 5. their release and 7. a validity check.
+// 5. Sync of connections obtained elsewhere, 6. a validity check and 7. their release.
 var connectionId = Guid.NewGuid();
 client.AddObtainedConnections(new[] { new ConnectionInfo(ModuleId, connectionId, false), new ConnectionInfo(ModuleId, Guid.NewGuid(), true) });
 Console.WriteLine($"Obtained connections: {string.Join(", ", client.GetObtainedConnections().Select(c => $"{c.ModuleId}/{c.ConnectionId}{(c.IsLocal ? " local" : "")}"))}");

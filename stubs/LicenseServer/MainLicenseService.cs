@@ -13,7 +13,7 @@ namespace LicenseServer
             new GetConnectionsResponse(GetConnectionsResponse.ResponseStatus.Unlicensed);
 
         public void ReleaseConnections(TimeSpan timeout, Guid[] connectionIds) =>
-            throw new BrarovoException("The main licence service refuses to release connections.");
+            throw new BrarovoException("The main license service refuses to release connections.");
 
         public bool IsValidConnectionIdForModule(int moduleId, Guid connectionId) => false;
     }

@@ -6,7 +6,7 @@ using Brarovo.Licensing.Core.Restrictions;
 
 namespace Brarovo.Licensing.Core {
 /// <summary>
-/// The licence as the main service sends it: the licensed modules, each with its restrictions.
+/// The license as the main service sends it: the licensed modules, each with its restrictions.
 /// </summary>
 [DataContract(Namespace = Xmlns)]
 public sealed class License {
@@ -46,7 +46,7 @@ public sealed class Restriction {
 }
 
 /// <summary>
-/// A licence plan, compared as an int with the plan that the licence holds.
+/// A license plan, compared as an int with the plan that the license holds.
 /// </summary>
 public enum LicensePlan {
 }

@@ -71,7 +71,10 @@ public sealed class RestrictionsState {
 	}
 
 	public RestrictionsState(Dictionary<Pair, object> states) {
-		this.states = states ?? throw new ArgumentNullException(nameof(states));
+		if (states == null)
+			throw new ArgumentNullException(nameof(states));
+
+		this.states = states;
 	}
 
 	[DataMember(Name = "States")]

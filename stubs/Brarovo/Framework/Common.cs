@@ -11,10 +11,6 @@ namespace Brarovo.Framework.Common
         public BrarovoException(string message) : base(message)
         {
         }
-
-        public BrarovoException(string message, Exception innerException) : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>
@@ -38,8 +34,6 @@ namespace Brarovo.Framework.Common
         public T1 First { get; }
 
         public T2 Second { get; }
-
-        public override string ToString() => $"({First}, {Second})";
     }
 
     public static class Tuples

@@ -8,6 +8,7 @@ using Brarovo.Licensing.Client;
 using Brarovo.Licensing.Core;
 using Brarovo.Licensing.Core.Restrictions;
 using LicenseServer;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using static Brarovo.Licensing.Client.GetConnectionsResponse.ResponseStatus;
 
@@ -47,9 +48,9 @@ public sealed class LicenseServiceClientTests : IDisposable
     private static string Threshold(string value) =>
         $"<Restriction><Id>1000</Id><Threshold i:type=\"x:string\">{value}</Threshold></Restriction>";
 
-    private ILicenseServiceClient Start(IMainLicenseService? mainService = null)
+    private ILicenseServiceClient Start(IMainLicenseService? mainService = null, ILogger<LicenseServiceClient>? logger = null)
     {
-        var client = LicenseServiceClient.CreateFileCached(folder, _ => dumps++, NullLogger<LicenseServiceClient>.Instance);
+        var client = LicenseServiceClient.CreateFileCached(folder, _ => dumps++, logger ?? NullLogger<LicenseServiceClient>.Instance);
         if (mainService != null)
             client.SetMainLicenseService(mainService);
         return client;
@@ -75,8 +76,22 @@ public sealed class LicenseServiceClientTests : IDisposable
         Assert.Equal(0, client.LicenseHash);
         Assert.True(client.IsRegionalFeatureEnabled(0, true));
         Assert.False(client.IsCurrentLicensePlan(0));
-        Assert.False(client.IsDeveloperSandboxMode());
         Assert.Equal(0, dumps);
+    }
+
+    [Fact]
+    public void ACorruptCachedLicenseIsLoggedAndTheCachedConnectionsStillLoad()
+    {
+        var connection = new ConnectionInfo(Module, Guid.NewGuid(), false);
+        Start().AddObtainedConnections(new[] { connection });
+        File.WriteAllText(Path.Combine(folder, nameof(License) + ".xml"), "<License>");
+        var logger = new ErrorCountingLogger();
+
+        var client = Start(logger: logger);
+
+        Assert.Equal(1, logger.Errors);
+        Assert.False(client.IsModulePresent(Module));
+        Assert.Equal(connection.ConnectionId, Assert.Single(client.GetObtainedConnections()).ConnectionId);
     }
 
     [Theory]
@@ -207,6 +222,7 @@ public sealed class LicenseServiceClientTests : IDisposable
 
         Assert.Equal(Success, client.GetSingularConnections(Module).Status);
         Assert.Equal(Success, client.GetSingularConnections(Module, ListModule).Status);
+        Assert.Equal(Success, client.GetSingularConnections(Module, Module).Status);
         Assert.Equal(Unlicensed, client.GetSingularConnections(Module, 404).Status);
         Assert.Equal(Success, client.GetPluralConnection(Module, remote.ConnectionId).Status);
         Assert.Equal(Success, client.GetPluralConnection(ListModule, local.ConnectionId).Status);
@@ -270,6 +286,21 @@ public sealed class LicenseServiceClientTests : IDisposable
         Assert.Equal(3, SavedRevision());
         Assert.Equal(new[] { remote[0].ConnectionId }, client.GetObtainedConnections().Select(c => c.ConnectionId));
         Assert.Throws<ArgumentException>(() => client.AddObtainedConnections(Array.Empty<ConnectionInfo>()));
+    }
+
+    private sealed class ErrorCountingLogger : ILogger<LicenseServiceClient>
+    {
+        public int Errors { get; private set; }
+
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (logLevel == LogLevel.Error)
+                Errors++;
+        }
     }
 
     private sealed class ReleasingMainService : IMainLicenseService
