@@ -49,7 +49,6 @@ namespace Brarovo.Data
         public string Error { get; }
         public string Warning { get; }
         public long DeliveryDurationInMinutes { get; }
-        public IDeliveryRestrictionItem AllowedItem { get; private set; }
         public Guid? DeliveryTerminalId { get; }
         public Guid? AddressId { get; }
         public OrderLocation Location { get; set; }
@@ -61,7 +60,7 @@ namespace Brarovo.Data
             new CheckConditionResult(true, null, warning, deliveryDurationInMinutes);
 
         public static CheckConditionResult CreateAllow(IDeliveryRestrictionItem item, long deliveryDurationInMinutes) =>
-            new CheckConditionResult(true, null, null, deliveryDurationInMinutes, item.DeliveryTerminalId) { AllowedItem = item };
+            new CheckConditionResult(true, null, null, deliveryDurationInMinutes, item.DeliveryTerminalId);
 
         public static CheckConditionResult CreateAllow(Guid? deliveryTerminalId, long deliveryDurationInMinutes,
             Guid? addressId, OrderLocation location) =>
@@ -91,27 +90,24 @@ namespace Brarovo.Data
     public sealed class DeliveryRestrictionsResponse
     {
         private DeliveryRestrictionsResponse(IEnumerable<AllowedItemWithDuration> allowedItems, string rejectReason,
-            Guid? addressId, OrderLocation orderLocation)
+            OrderLocation orderLocation)
         {
             AllowedItems = allowedItems.ToList();
             RejectReason = rejectReason;
-            AddressId = addressId;
             OrderLocation = orderLocation;
         }
 
-        public bool IsAllowed => RejectReason == null;
         public IReadOnlyList<AllowedItemWithDuration> AllowedItems { get; }
         public string RejectReason { get; }
-        public Guid? AddressId { get; }
         public OrderLocation OrderLocation { get; }
 
         public static DeliveryRestrictionsResponse Allow(IEnumerable<AllowedItemWithDuration> allowedItems,
             OrderLocation orderLocation, Guid? addressId = null) =>
-            new DeliveryRestrictionsResponse(allowedItems, null, addressId, orderLocation);
+            new DeliveryRestrictionsResponse(allowedItems, null, orderLocation);
 
         public static DeliveryRestrictionsResponse Reject(string rejectReason, Guid? addressId = null,
             OrderLocation orderLocation = null) =>
-            new DeliveryRestrictionsResponse(Enumerable.Empty<AllowedItemWithDuration>(), rejectReason, addressId, orderLocation);
+            new DeliveryRestrictionsResponse(Enumerable.Empty<AllowedItemWithDuration>(), rejectReason, orderLocation);
     }
 
     /// <summary>
@@ -133,24 +129,14 @@ namespace Brarovo.Data
         public AssignationRequest(bool isCourierDelivery, string deliveryDate, decimal? deliverySum, decimal? discountSum,
             bool forVerifying, AssignationAddress address, ICollection<Guid> orderItems, Guid? selectedDeliveryTerminalId)
         {
-            IsCourierDelivery = isCourierDelivery;
-            DeliveryDate = deliveryDate;
-            DeliverySum = deliverySum;
-            DiscountSum = discountSum;
             ForVerifying = forVerifying;
             Address = address;
-            OrderItems = orderItems;
             SelectedDeliveryTerminalId = selectedDeliveryTerminalId;
         }
 
-        public bool IsCourierDelivery { get; }
-        public string DeliveryDate { get; }
-        public decimal? DeliverySum { get; }
-        public decimal? DiscountSum { get; }
         /// <summary>Only checks that the selected terminal may deliver the order.</summary>
         public bool ForVerifying { get; }
         public AssignationAddress Address { get; }
-        public ICollection<Guid> OrderItems { get; }
         public Guid? SelectedDeliveryTerminalId { get; }
     }
 
@@ -161,18 +147,12 @@ namespace Brarovo.Data
         {
             IsAllowed = success;
             RejectCause = message;
-            WorkTimeSuspensionDuration = workTimeSuspensionDuration;
-            CourierId = courierId;
-            Error = error;
             Latitude = addressFoundLatitude;
             Longitude = addressFoundLongitude;
         }
 
         public bool IsAllowed { get; set; }
         public string RejectCause { get; set; }
-        public int WorkTimeSuspensionDuration { get; }
-        public Guid? CourierId { get; }
-        public string Error { get; }
         public decimal? Latitude { get; }
         public decimal? Longitude { get; }
         public Guid? DeliveryTerminalId { get; set; }

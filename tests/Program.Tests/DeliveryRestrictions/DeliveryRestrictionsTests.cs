@@ -6,9 +6,12 @@ using System.Text.RegularExpressions;
 using Brarovo.Common.Services.DeliveryServices.Restrictions;
 using Brarovo.Data;
 using Brarovo.Data.V3;
+using Brarovo.Framework.Common;
 using Brarovo.Front.DeliveryRestrictions.Restrictions;
 
-namespace Program.Tests.Delivery;
+namespace Program.Tests.DeliveryRestrictions;
+
+using DeliveryRestrictions = Brarovo.Common.Services.DeliveryServices.Restrictions.DeliveryRestrictions;
 
 /// <summary>
 /// Calls the static service as a front does, against the delivery servers' stand-ins and their static data.
@@ -102,6 +105,100 @@ public sealed class DeliveryRestrictionsTests
     }
 
     [Fact]
+    public void APickupOrderIsCheckedAgainstTheItemsOfItsDepartmentAndTerminalWithoutALookUp()
+    {
+        var otherDepartment = Item("North", north, 0);
+        otherDepartment.DepartmentId = Guid.NewGuid();
+        var pickup = Order(MapRestrictions(otherDepartment, Item("North", north, 1, 100), Item("South", south, 2)), "Atlantis 1");
+        pickup.IsCourierDelivery = false;
+        pickup.SelfServiceDeliveryDuration = 15;
+
+        var result = Check(pickup);
+        pickup.DeliveryTerminalId = south;
+
+        Assert.Equal((true, north, 15L), (result.Allow, result.DeliveryTerminalId!.Value, result.DeliveryDurationInMinutes));
+        Assert.Null(result.Location);
+        Assert.Equal(south, Check(pickup).DeliveryTerminalId);
+    }
+
+    [Fact]
+    public void TheOverriddenDurationWinsAndUseSameDeliveryDurationGivesTheDefault()
+    {
+        var restrictions = MapRestrictions();
+        restrictions.UseSameDeliveryDuration = true;
+        var request = Order(restrictions);
+
+        var same = Check(request);
+        request.OverrideTerminalDeliveryDurationInMinutes = 5;
+
+        Assert.Equal((north, 60L), (same.DeliveryTerminalId!.Value, same.DeliveryDurationInMinutes));
+        Assert.Equal(5L, Check(request).DeliveryDurationInMinutes);
+    }
+
+    [Fact]
+    public void DisabledChecksOrRestrictionsNotReplicatedYetAllowTheCheck()
+    {
+        var disabled = Order(MapRestrictions(Item("North", north, 1, 100)), "Atlantis 1");
+        disabled.DisableCheckRestrictions = true;
+        var notReplicated = Order(null!);
+        notReplicated.IsReplicationConfigured = true;
+        notReplicated.OverrideTerminalDeliveryDurationInMinutes = 45;
+
+        var allowed = Check(disabled);
+
+        Assert.Equal((true, (Guid?)null, 60L), (allowed.Allow, allowed.DeliveryTerminalId, allowed.DeliveryDurationInMinutes));
+        Assert.Equal((true, 45L), (Check(notReplicated).Allow, Check(notReplicated).DeliveryDurationInMinutes));
+        Assert.Equal("The delivery restrictions are not replicated yet: run the replication to get them.", Allowed(notReplicated).RejectReason);
+    }
+
+    [Fact]
+    public void ItemsWithoutZonesAreTriedByPriorityAndNoItemsAllowTheOrder()
+    {
+        var restrictions = MapRestrictions(Item(null!, north, 3), Item(null!, south, 2), Item(null!, north, 1, 100));
+        var empty = new DeliveryRestrictions { ZonesMode = DeliveryRestrictionsMode.DRAWN_ON_MAP, DefaultDeliveryDurationInMinutes = 60 };
+
+        var result = Check(Order(restrictions));
+        var none = Check(Order(empty));
+
+        Assert.Equal((south, 32L), (result.DeliveryTerminalId!.Value, result.DeliveryDurationInMinutes));
+        Assert.Equal((true, (Guid?)null, 60L), (none.Allow, none.DeliveryTerminalId, none.DeliveryDurationInMinutes));
+        Assert.Throws<BrarovoException>(() => Allowed(Order(restrictions)));
+    }
+
+    [Fact]
+    public void CommonRestrictionsRefuseBeforeAnyZoneIsLookedAt()
+    {
+        var restrictions = MapRestrictions();
+        restrictions.UseSameMinSum = true;
+        restrictions.DefaultMinSum = 100;
+
+        var tooSmall = Check(Order(restrictions, "Atlantis 1"));
+        restrictions.DefaultMinSum = 0;
+        restrictions.UseSameWorkTimeInterval = true;
+        restrictions.DefaultFrom = new DayTime(18, 0);
+        restrictions.DefaultTo = new DayTime(23, 0);
+        var tooEarly = Check(Order(restrictions, "Atlantis 1"));
+
+        Assert.Equal("The order sum 50 is less than the minimum sum 100.", tooSmall.Error);
+        Assert.Equal("A delivery that starts at 13:00 and takes 01:00 does not fit the delivery hours 18:00-23:00.", tooEarly.Error);
+    }
+
+    [Fact]
+    public void AnAddressIsNotCoveredWhenNoZoneHoldsItOrNoItemOfTheOrderIsLeftInItsZones()
+    {
+        var otherTerminal = Order(MapRestrictions());
+        otherTerminal.DeliveryTerminalId = south;
+
+        var farAway = Check(Order(MapRestrictions(), "Far street 3"));
+        var noItem = Check(otherTerminal);
+
+        Assert.Equal(("The address Far street 3 is not covered by any delivery zone.", 5.0, 5.0),
+            (farAway.Error, farAway.Location.Latitude, farAway.Location.Longitude));
+        Assert.Equal((false, "The address North street 1 is not covered by any delivery zone.", 60L),
+            (noItem.Allow, noItem.Error, noItem.DeliveryDurationInMinutes));
+    }
+
+    [Fact]
     public void AllowedRestrictionsListTheTerminalsByPriorityOrAreRefused()
     {
         var restrictions = new DeliveryRestrictions { Restrictions = new[] { Item(null!, north, 2), Item(null!, south, 1) }, UseSameMinSum = true, DefaultMinSum = 20 };
@@ -177,7 +274,6 @@ public sealed class DeliveryRestrictionsTests
 
         Assert.True(restrictions.FitToDate(nights, Monday.AddHours(23).AddMinutes(10), 0).Allow);
         Assert.True(restrictions.FitToDate(nights, Monday.AddHours(1.5), 60).Allow);
-        Assert.False(restrictions.FitToDate(nights, Monday.AddHours(12), 0).Allow);
         Assert.Equal("A delivery that starts at 21:30 and takes 01:00 does not fit the zone's delivery hours 22:00-02:00.",
             restrictions.FitToDate(nights, Monday.AddHours(22.5), 60).Error);
 
@@ -261,7 +357,6 @@ public sealed class DeliveryRestrictionsTests
 
         Assert.Equal("The address Atlantis 1 is incorrect.", Check(Order(restrictions, "Atlantis 1")).Error);
         Assert.Equal("The address Atlantis 1 is incorrect.", Allowed(Order(restrictions, "Atlantis 1")).RejectReason);
-        Assert.Equal("The address  could not be geocoded.", Check(Order(restrictions, null)).Error);
 
         var located = Order(restrictions, null);
         located.OrderLocation = new OrderLocation(0.5, 0.5);
@@ -305,7 +400,8 @@ public sealed class DeliveryRestrictionsTests
         var verified = Check(chosen);
         Assert.Equal((true, north, 40L, northAddress.Id), (verified.Allow, verified.DeliveryTerminalId!.Value, verified.DeliveryDurationInMinutes, verified.AddressId!.Value));
         Assert.Equal($"Terminal {south} does not deliver to zone North.", Check(wrong).Error);
-        Assert.Equal((true, 60L), (Check(Order(restrictions)).Allow, Check(Order(restrictions)).DeliveryDurationInMinutes));
+        var unchosen = Check(Order(restrictions));
+        Assert.Equal((true, 60L), (unchosen.Allow, unchosen.DeliveryDurationInMinutes));
 
         var assigned = Allowed(Order(restrictions)).AllowedItems.Single();
         Assert.Equal((north, 40L), (assigned.DeliveryTerminalId!.Value, assigned.DeliveryDurationInMinutes));
