@@ -35,14 +35,17 @@ namespace IpcServiceFramework.Data.Dto
         /// <summary>
         /// A request that subscribes its connection to the server's event of the given name.
         /// </summary>
-        public static IpcRequest ForSubscription(string serviceName, string eventName) => new IpcRequest
+        public static IpcRequest ForSubscription(string serviceName, string eventName)
         {
-            Id = Guid.NewGuid(),
-            ServiceName = serviceName,
-            MethodName = IpcEvents.SubscribeMethodName,
-            Parameters = new object[] { eventName },
-            ParameterTypes = new[] { typeof(string) },
-        };
+            return new IpcRequest
+            {
+                Id = Guid.NewGuid(),
+                ServiceName = serviceName,
+                MethodName = IpcEvents.SubscribeMethodName,
+                Parameters = new object[] { eventName },
+                ParameterTypes = new[] { typeof(string) },
+            };
+        }
     }
 
     public class IpcResponse : IpcRecord
@@ -75,7 +78,10 @@ namespace IpcServiceFramework.Data.Dto
 
         public string AssemblyName { get; set; }
 
-        public Type Resolve() => Type.GetType($"{ParameterType}, {AssemblyName}", true);
+        public Type Resolve()
+        {
+            return Type.GetType($"{ParameterType}, {AssemblyName}", true);
+        }
     }
 }
 
@@ -86,8 +92,8 @@ namespace IpcServiceFramework.Data.Exceptions
     /// </summary>
     public class IpcFaultException : Exception
     {
-        public IpcFaultException(IpcStatus status, string message, Exception innerException = null)
-            : base(message, innerException)
+        public IpcFaultException(IpcStatus status, string message)
+            : base(message)
         {
             Status = status;
         }
@@ -130,13 +136,19 @@ namespace IpcServiceFramework.Extensions
 
     public static class IpcResponseExtensions
     {
-        public static bool Succeed(this IpcResponse response) => response?.Status == IpcStatus.Ok;
+        public static bool Succeed(this IpcResponse response)
+        {
+            return response?.Status == IpcStatus.Ok;
+        }
 
         /// <summary>
         /// The fault that a failed response, or a missing (null) one, stands for.
         /// </summary>
-        public static IpcFaultException CreateFaultException(this IpcResponse response) => response is null
-            ? new IpcFaultException(IpcStatus.Unknown, "No response came from the server in time.")
-            : new IpcFaultException(response.Status, response.ErrorMessage ?? $"The server answered {response.Status}.");
+        public static IpcFaultException CreateFaultException(this IpcResponse response)
+        {
+            return response is null
+                ? new IpcFaultException(IpcStatus.Unknown, "No response came from the server in time.")
+                : new IpcFaultException(response.Status, response.ErrorMessage ?? $"The server answered {response.Status}.");
+        }
     }
 }

@@ -83,15 +83,20 @@ namespace IpcServiceFramework.IO
             var body = await ReadAsync(BitConverter.ToInt32(header, 1), cancellationToken).ConfigureAwait(false);
             switch (header[0])
             {
-                case IpcFrame.Request: return (IpcRecord)_serializer.Deserialize(body, typeof(IpcRequest));
-                case IpcFrame.Response: return (IpcRecord)_serializer.Deserialize(body, typeof(IpcResponse));
-                default: throw new IpcSerializationException($"Unknown record kind {header[0]}.");
+                case IpcFrame.Request:
+                    return (IpcRecord)_serializer.Deserialize(body, typeof(IpcRequest));
+                case IpcFrame.Response:
+                    return (IpcRecord)_serializer.Deserialize(body, typeof(IpcResponse));
+                default:
+                    throw new IpcSerializationException($"Unknown record kind {header[0]}.");
             }
         }
 
-        public async Task<IpcResponse> ReadIpcResponseAsync(CancellationToken cancellationToken = default) =>
-            await ReadIpcRecordAsync(cancellationToken).ConfigureAwait(false) as IpcResponse
-            ?? throw new IpcSerializationException("A request came where a response was expected.");
+        public async Task<IpcResponse> ReadIpcResponseAsync(CancellationToken cancellationToken = default)
+        {
+            return await ReadIpcRecordAsync(cancellationToken).ConfigureAwait(false) as IpcResponse
+                ?? throw new IpcSerializationException("A request came where a response was expected.");
+        }
 
         private async Task<byte[]> ReadAsync(int count, CancellationToken cancellationToken)
         {

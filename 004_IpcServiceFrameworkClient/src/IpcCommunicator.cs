@@ -18,7 +18,6 @@ namespace IpcServiceFramework
     {
         protected readonly ILogger _logger;
         protected readonly IpcCommunicatorOptions _options;
-        protected readonly IServiceProvider _serviceProvider;
 
         /// <summary>
         /// Responses read from the stream, by the id of their request, until their caller takes them.
@@ -29,7 +28,6 @@ namespace IpcServiceFramework
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _options = options ?? throw new ArgumentNullException(nameof(options));
-            _serviceProvider = serviceProvider;
         }
 
         /// <summary>

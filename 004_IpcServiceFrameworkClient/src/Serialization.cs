@@ -12,7 +12,10 @@ namespace IpcServiceFramework
     /// </summary>
     public class DefaultIpcMessageSerializer : IIpcMessageSerializer
     {
-        public byte[] Serialize(object message) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+        public byte[] Serialize(object message)
+        {
+            return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
+        }
 
         public object Deserialize(byte[] binary, Type type)
         {
@@ -41,7 +44,8 @@ namespace IpcServiceFramework
                     : JToken.FromObject(origValue).ToObject(destType);
                 return true;
             }
-            catch (Exception e) when (e is JsonException || e is ArgumentException || e is FormatException || e is InvalidCastException)
+            catch (Exception e) when (e is JsonException || e is ArgumentException || e is FormatException || e is InvalidCastException
+                || e is OverflowException)
             {
                 destValue = null;
                 return false;

@@ -23,40 +23,40 @@ namespace IpcServer
 {
     public sealed class IpcServer : IDisposable
     {
-        private readonly Dictionary<string, (Type Contract, object Implementation)> services = new();
-        private readonly List<Connection> connections = new();
-        private readonly CancellationTokenSource stop = new();
-        private readonly IpcCommunicatorOptions options = new();
-        private readonly X509Certificate2 certificate;
-        private TcpListener listener;
+        private readonly Dictionary<string, (Type Contract, object Implementation)> _services = new();
+        private readonly List<Connection> _connections = new();
+        private readonly CancellationTokenSource _stop = new();
+        private readonly IpcCommunicatorOptions _options = new();
+        private readonly X509Certificate2 _certificate;
+        private TcpListener _listener;
 
         /// <param name="certificate">The server's certificate for SSL over TCP; none when null.</param>
         public IpcServer(X509Certificate2 certificate = null)
         {
-            this.certificate = certificate;
+            _certificate = certificate;
         }
 
         /// <summary>The TCP port that the server listens on.</summary>
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
         /// <summary>Offers the service under the name of its interface, as clients call it.</summary>
         public IpcServer Register<TContract>(TContract implementation)
         {
-            services[typeof(TContract).Name] = (typeof(TContract), implementation);
+            _services[typeof(TContract).Name] = (typeof(TContract), implementation);
             return this;
         }
 
         /// <summary>Listens on a loopback port; port 0 takes a free one.</summary>
         public IpcServer ListenTcp(int port = 0)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
             _ = Task.Run(async () =>
             {
-                while (!stop.IsCancellationRequested)
+                while (!_stop.IsCancellationRequested)
                 {
-                    var client = await listener.AcceptTcpClientAsync(stop.Token);
-                    _ = ServeAsync(client.GetStream(), certificate);
+                    var client = await _listener.AcceptTcpClientAsync(_stop.Token);
+                    _ = ServeAsync(client.GetStream(), _certificate);
                 }
             });
             return this;
@@ -66,11 +66,11 @@ namespace IpcServer
         {
             _ = Task.Run(async () =>
             {
-                while (!stop.IsCancellationRequested)
+                while (!_stop.IsCancellationRequested)
                 {
                     var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                         PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    await pipe.WaitForConnectionAsync(stop.Token);
+                    await pipe.WaitForConnectionAsync(_stop.Token);
                     _ = ServeAsync(pipe, null);
                 }
             });
@@ -81,8 +81,10 @@ namespace IpcServer
         public async Task PublishAsync(string eventName, object argument)
         {
             Connection[] subscribed;
-            lock (connections)
-                subscribed = connections.Where(c => c.Events.Contains(eventName)).ToArray();
+            lock (_connections)
+            {
+                subscribed = _connections.Where(c => c.Events.Contains(eventName)).ToArray();
+            }
             var request = new IpcRequest
             {
                 Id = Guid.NewGuid(),
@@ -91,15 +93,19 @@ namespace IpcServer
                 ParameterTypes = new[] { argument?.GetType() ?? typeof(object) },
             };
             foreach (var connection in subscribed)
-                await connection.WriteAsync(request, options);
+            {
+                await connection.WriteAsync(request, _options);
+            }
         }
 
         public void Dispose()
         {
-            stop.Cancel();
-            listener?.Stop();
-            lock (connections)
-                connections.ForEach(c => c.Stream.Dispose());
+            _stop.Cancel();
+            _listener?.Stop();
+            lock (_connections)
+            {
+                _connections.ForEach(c => c.Stream.Dispose());
+            }
         }
 
         private async Task ServeAsync(Stream stream, X509Certificate2 serverCertificate)
@@ -112,15 +118,19 @@ namespace IpcServer
             }
 
             var connection = new Connection(stream);
-            lock (connections)
-                connections.Add(connection);
+            lock (_connections)
+            {
+                _connections.Add(connection);
+            }
             try
             {
-                while (!stop.IsCancellationRequested)
+                while (!_stop.IsCancellationRequested)
                 {
-                    using var reader = new IpcReader(stream, options.Serializer, true);
-                    if (await reader.ReadIpcRecordAsync(stop.Token) is IpcRequest request)
-                        _ = Task.Run(async () => await connection.WriteAsync(await AnswerAsync(connection, request), options));
+                    using var reader = new IpcReader(stream, _options.Serializer, true);
+                    if (await reader.ReadIpcRecordAsync(_stop.Token) is IpcRequest request)
+                    {
+                        _ = Task.Run(async () => await connection.WriteAsync(await AnswerAsync(connection, request), _options));
+                    }
                 }
             }
             catch (Exception e) when (e is IOException || e is OperationCanceledException || e is ObjectDisposedException)
@@ -129,8 +139,10 @@ namespace IpcServer
             }
             finally
             {
-                lock (connections)
-                    connections.Remove(connection);
+                lock (_connections)
+                {
+                    _connections.Remove(connection);
+                }
                 stream.Dispose();
             }
         }
@@ -139,13 +151,17 @@ namespace IpcServer
         {
             if (request.MethodName == IpcEvents.SubscribeMethodName)
             {
-                lock (connections)
+                lock (_connections)
+                {
                     connection.Events.Add((string)request.Parameters[0]);
+                }
                 return new IpcResponse { Id = request.Id, Status = IpcStatus.Ok };
             }
 
-            if (!services.TryGetValue(request.ServiceName ?? "", out var service))
+            if (!_services.TryGetValue(request.ServiceName ?? "", out var service))
+            {
                 return Fault(request, IpcStatus.BadRequest, $"Unknown service '{request.ServiceName}'.");
+            }
 
             var parameterTypes = request.ParameterTypes ?? request.ParameterTypesByName?.Select(t => t.Resolve()).ToArray() ?? Type.EmptyTypes;
             var genericArguments = request.GenericArguments ?? request.GenericArgumentsByName?.Select(t => t.Resolve()).ToArray() ?? Type.EmptyTypes;
@@ -154,13 +170,17 @@ namespace IpcServer
                 .Select(m => m.IsGenericMethodDefinition ? m.MakeGenericMethod(genericArguments) : m)
                 .FirstOrDefault(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(parameterTypes));
             if (method == null)
+            {
                 return Fault(request, IpcStatus.BadRequest, $"Unknown method '{request.ServiceName}.{request.MethodName}'.");
+            }
 
             var arguments = new object[parameterTypes.Length];
             for (var i = 0; i < arguments.Length; i++)
             {
-                if (!options.ValueConverter.TryConvert(request.Parameters[i], parameterTypes[i], out arguments[i]))
+                if (!_options.ValueConverter.TryConvert(request.Parameters[i], parameterTypes[i], out arguments[i]))
+                {
                     return Fault(request, IpcStatus.BadRequest, $"Parameter {i} is not a '{parameterTypes[i].Name}'.");
+                }
             }
 
             try
@@ -187,7 +207,7 @@ namespace IpcServer
 
         private sealed class Connection
         {
-            private readonly SemaphoreSlim writeLock = new(1, 1);
+            private readonly SemaphoreSlim _writeLock = new(1, 1);
 
             public Connection(Stream stream)
             {
@@ -200,7 +220,7 @@ namespace IpcServer
 
             public async Task WriteAsync(IpcRecord record, IpcCommunicatorOptions options)
             {
-                await writeLock.WaitAsync();
+                await _writeLock.WaitAsync();
                 try
                 {
                     using var writer = new IpcWriter(Stream, options.Serializer, true);
@@ -208,7 +228,7 @@ namespace IpcServer
                 }
                 finally
                 {
-                    writeLock.Release();
+                    _writeLock.Release();
                 }
             }
         }

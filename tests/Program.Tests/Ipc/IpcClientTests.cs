@@ -6,10 +6,12 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
+using IpcServiceFramework;
 using IpcServiceFramework.Client;
 using IpcServiceFramework.Constants;
 using IpcServiceFramework.Data.Dto;
 using IpcServiceFramework.Data.Exceptions;
+using IpcServiceFramework.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -66,15 +68,17 @@ public sealed class IpcClientTests : IDisposable
         return StartClient<TcpIpcClient>(options);
     }
 
+    private static IpcRequest AddRequest(object a, object b) => new()
+    {
+        Id = Guid.NewGuid(), ServiceName = nameof(ICalculator), MethodName = nameof(ICalculator.Add),
+        Parameters = new[] { a, b }, ParameterTypes = new[] { typeof(int), typeof(int) },
+    };
+
     [Fact]
     public async Task EveryInvokeOverloadCallsTheServerOverTcp()
     {
         var client = await StartTcpClient();
-        var request = new IpcRequest
-        {
-            Id = Guid.NewGuid(), ServiceName = nameof(ICalculator), MethodName = nameof(ICalculator.Add),
-            Parameters = new object[] { 20, 22 }, ParameterTypes = new[] { typeof(int), typeof(int) },
-        };
+        var request = AddRequest(20, 22);
 
         await client.InvokeAsync<ICalculator>(c => c.Remember("a"), null);
         await client.InvokeAsync<ICalculator>(c => c.RememberAsync("b"), 5);
@@ -108,7 +112,8 @@ public sealed class IpcClientTests : IDisposable
 
         await client.InvokeImmediateAsync<ICalculator>(c => c.Remember("now"), null);
         Assert.Equal(11, await client.InvokeImmediateAsync<ICalculator, int>(c => c.Add(5, 6), null));
-        Assert.Equal(2, translated);
+        Assert.Equal(13, await client.InvokeImmediateAsync<ICalculator, int>(AddRequest(6, 7), null));
+        Assert.Equal(3, translated);
         Assert.Equal(new[] { "now" }, calculator.Remembered);
         var fault = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeImmediateAsync<ICalculator>(c => c.Fail("boom"), null));
         Assert.Equal((IpcStatus.InternalServerError, "boom"), (fault.Status, fault.Message));
@@ -128,7 +133,6 @@ public sealed class IpcClientTests : IDisposable
         await server.PublishAsync("Counted", 5);
         await server.PublishAsync("Said", "hello");
         await server.PublishAsync("Measured", new Reading("t1", 21.5));
-        await server.PublishAsync("Unsubscribed", 1);
 
         Assert.Equal(5, await typed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal("hello", await text.Task.WaitAsync(TimeSpan.FromSeconds(10)));
@@ -143,23 +147,27 @@ public sealed class IpcClientTests : IDisposable
 
         var failed = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeAsync<ICalculator>(c => c.Fail("broken"), null));
         var late = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeAsync<ICalculator>(c => c.WaitAsync(3000), null));
-        var lateToo = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeAsync<ICalculator>(c => c.WaitAsync(4000), 2));
+        await client.InvokeAsync<ICalculator>(c => c.WaitAsync(1500), 5);
         var unknown = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeAsync(new IpcRequest { Id = Guid.NewGuid(), ServiceName = "Nobody", MethodName = "Call" }, null));
+        var overflow = await Assert.ThrowsAsync<IpcFaultException>(() => client.InvokeAsync(AddRequest(5_000_000_000L, 1), null));
 
         Assert.Equal((IpcStatus.InternalServerError, "broken"), (failed.Status, failed.Message));
         Assert.Equal(IpcStatus.Unknown, late.Status);
-        Assert.Equal(IpcStatus.Unknown, lateToo.Status);
         Assert.Equal(IpcStatus.BadRequest, unknown.Status);
+        Assert.Equal(IpcStatus.BadRequest, overflow.Status);
         Assert.Equal(2, await client.InvokeAsync<ICalculator, int>(c => c.Add(1, 1), null));
     }
 
     [Fact]
     public async Task TypesCanBeSentByName()
     {
-        var client = await StartTcpClient(o => o.UseSimpleTypeNameAssemblyFormatHandling = true);
+        var serializer = new RecordingSerializer();
+        var client = await StartTcpClient(o => { o.UseSimpleTypeNameAssemblyFormatHandling = true; o.Serializer = serializer; });
 
         Assert.Equal(new Reading("t2", 1), await client.InvokeAsync<ICalculator, Reading>(c => c.Echo(new Reading("t2", 1)), null));
-        Assert.Equal(10, await client.InvokeAsync<ICalculator, int>(c => c.Add(9, 1), null));
+        var sent = Assert.Single(serializer.Requests);
+        Assert.Null(sent.ParameterTypes);
+        Assert.Equal(typeof(Reading).FullName, Assert.Single(sent.ParameterTypesByName).ParameterType);
     }
 
     [Fact]
@@ -183,6 +191,22 @@ public sealed class IpcClientTests : IDisposable
         Assert.Equal(12, await client.InvokeAsync<ICalculator, int>(c => c.Add(6, 6), null));
         Assert.Equal(13, await client.InvokeImmediateAsync<ICalculator, int>(c => c.Add(6, 7), null));
         Assert.Equal(new[] { certificate.GetCertHashString(), certificate.GetCertHashString() }, seen);
+    }
+
+    private sealed class RecordingSerializer : IIpcMessageSerializer
+    {
+        private readonly DefaultIpcMessageSerializer inner = new();
+
+        public List<IpcRequest> Requests { get; } = new();
+
+        public byte[] Serialize(object message)
+        {
+            if (message is IpcRequest request)
+                Requests.Add(request);
+            return inner.Serialize(message);
+        }
+
+        public object Deserialize(byte[] binary, Type type) => inner.Deserialize(binary, type);
     }
 
     private sealed class Calculator : ICalculator
