@@ -145,9 +145,10 @@ public sealed class DeliveryRestrictionsTests
         notReplicated.OverrideTerminalDeliveryDurationInMinutes = 45;
 
         var allowed = Check(disabled);
+        var notChecked = Check(notReplicated);
 
         Assert.Equal((true, (Guid?)null, 60L), (allowed.Allow, allowed.DeliveryTerminalId, allowed.DeliveryDurationInMinutes));
-        Assert.Equal((true, 45L), (Check(notReplicated).Allow, Check(notReplicated).DeliveryDurationInMinutes));
+        Assert.Equal((true, 45L), (notChecked.Allow, notChecked.DeliveryDurationInMinutes));
         Assert.Equal("The delivery restrictions are not replicated yet: run the replication to get them.", Allowed(notReplicated).RejectReason);
     }
 
