@@ -37,7 +37,13 @@ namespace IpcServer
         }
 
         /// <summary>The TCP port that the server listens on.</summary>
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Port
+        {
+            get
+            {
+                return ((IPEndPoint)_listener.LocalEndpoint).Port;
+            }
+        }
 
         /// <summary>Offers the service under the name of its interface, as clients call it.</summary>
         public IpcServer Register<TContract>(TContract implementation)
@@ -202,8 +208,10 @@ namespace IpcServer
             }
         }
 
-        private static IpcResponse Fault(IpcRequest request, IpcStatus status, string message) =>
-            new() { Id = request.Id, Status = status, ErrorMessage = message };
+        private static IpcResponse Fault(IpcRequest request, IpcStatus status, string message)
+        {
+            return new() { Id = request.Id, Status = status, ErrorMessage = message };
+        }
 
         private sealed class Connection
         {
