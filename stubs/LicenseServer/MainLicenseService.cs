@@ -1,4 +1,4 @@
-// Stand-in for the main licence service. It is a licence server that this project does not have, so it
+// Stand-in for the main license service. It is a license server that this project does not have, so it
 // refuses every call: no connection is granted, none is valid and none can be released.
 using System;
 using System.Collections.Generic;
