@@ -15,15 +15,15 @@ if (args.Length != 1)
 const int ModuleId = 1001;
 using var loggerFactory = LoggerFactory.Create(builder => builder.AddSimpleConsole(o => o.SingleLine = true));
 
-// 1. Start from the licence folder: a second run on the same folder shows the cached licence and connections.
+// 1. Start from the license folder: a second run on the same folder shows the cached license and connections.
 var client = LicenseServiceClient.CreateFileCached(args[0],
     c => Console.WriteLine($"Regional features changed: feature 0 is {c.IsRegionalFeatureEnabled(0, false)}"),
     loggerFactory.CreateLogger<LicenseServiceClient>());
 client.SetMainLicenseService(new MainLicenseService());
-Console.WriteLine($"Cached licence (hash {client.LicenseHash}): {client.GetLicense()}");
+Console.WriteLine($"Cached license (hash {client.LicenseHash}): {client.GetLicense()}");
 Console.WriteLine($"Cached obtained connections: {client.GetObtainedConnections().Length}");
 
-// 2. What the main service pushes. This licence is one whose every module has already expired.
+// 2. What the main service pushes. This license is one whose every module has already expired.
 const string expired = "<Restriction><Id>1</Id><Threshold i:type=\"x:dateTime\">2020-12-31T00:00:00</Threshold></Restriction>";
 var license = $@"<License xmlns=""{License.Xmlns}"" xmlns:i=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:x=""http://www.w3.org/2001/XMLSchema""><Modules>
 <Module><Id>{ModuleId}</Id><Restrictions>{expired}</Restrictions></Module>
@@ -31,7 +31,7 @@ var license = $@"<License xmlns=""{License.Xmlns}"" xmlns:i=""http://www.w3.org/
 <Module><Id>21009110</Id><Restrictions>{expired}<Restriction><Id>1000</Id><Threshold i:type=""x:string"">0x5</Threshold></Restriction></Restrictions></Module>
 </Modules></License>";
 client.SetLicenseAndRestrictionsState(license, 42, null, 7, DateTime.Now.AddDays(1));
-Console.WriteLine($"Licence hash {client.LicenseHash}, restrictions state hash {client.RestrictionsStateHash}");
+Console.WriteLine($"License hash {client.LicenseHash}, restrictions state hash {client.RestrictionsStateHash}");
 
 // 3. Module checks.
 Console.WriteLine($"Module {ModuleId} present: {client.IsModulePresent(ModuleId)}");
@@ -39,11 +39,11 @@ Console.WriteLine($"Module {ModuleId} expires: {client.GetModuleExpireDate(Modul
 Console.WriteLine($"Module {ModuleId} found expired on: {client.GetRestrictionStateSafe<DateTime?>(ModuleId, RestrictionId.ExpirationDate, null)}");
 Console.WriteLine($"Restrictions state hash after the expiry: {client.RestrictionsStateHash}");
 Console.WriteLine($"Max allowed connections: {client.GetMaxAllowedConnections(ModuleId, DateTime.Now)}");
-Console.WriteLine($"Licence plan 3: {client.IsCurrentLicensePlan((LicensePlan)3)}");
+Console.WriteLine($"License plan 3: {client.IsCurrentLicensePlan((LicensePlan)3)}");
 Console.WriteLine($"Regional features 0, 1, 2: {client.IsRegionalFeatureEnabled(0, false)}, {client.IsRegionalFeatureEnabled(1, true)}, {client.IsRegionalFeatureEnabled(2, false)}");
 Console.WriteLine($"Developer sandbox: {client.IsDeveloperSandboxMode()}");
 
-// 4. Connections: the main service refuses, and offline the licence's own limits refuse.
+// 4. Connections: the main service refuses, and offline the license's own limits refuse.
 Console.WriteLine($"Singular connection: {client.GetSingularConnections(ModuleId)}");
 Console.WriteLine($"Plural connection offline: {client.GetPluralConnection(ModuleId, Guid.NewGuid(), isOffline: true)}");
 

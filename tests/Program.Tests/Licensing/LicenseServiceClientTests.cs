@@ -15,7 +15,7 @@ using static Brarovo.Licensing.Client.GetConnectionsResponse.ResponseStatus;
 namespace Program.Tests.Licensing;
 
 /// <summary>
-/// Every licence here is one whose modules have all expired: the checks are tested from behind.
+/// Every license here is one whose modules have all expired: the checks are tested from behind.
 /// </summary>
 public sealed class LicenseServiceClientTests : IDisposable
 {
