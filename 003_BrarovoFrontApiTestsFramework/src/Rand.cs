@@ -124,7 +124,7 @@ namespace Brarovo.Front.Api.Tests.Framework
         // Return random DateTime value
         public static DateTime GetRandomDateTime()
         {
-            return WriteLog("Random date: ", new DateTime(DateTime.MinValue.Ticks + GetRandomInt32(0, Math.Abs((int)maxOffset.Ticks))));
+            return WriteLog("Random date: ", new DateTime(DateTime.MinValue.Ticks + (long)(RandomNumbers.NextDouble() * maxOffset.Ticks)));
         }
 
         public static DateTime GetRandomDateTime(DateTime minValue)
@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.Tests.Framework
             {
                 throw new ArgumentException("Min value cannot be greater than max value.");
             }
-            return WriteLog("Random date: ", new DateTime(minValue.Ticks + GetRandomInt32(0, Math.Abs((int)(maxValue.Ticks - minValue.Ticks)))));
+            return WriteLog("Random date: ", new DateTime(minValue.Ticks + (long)(RandomNumbers.NextDouble() * (maxValue.Ticks - minValue.Ticks))));
         }
 
         public static DateTime GetRandomDateTimeFromNow()
@@ -312,7 +312,7 @@ namespace Brarovo.Front.Api.Tests.Framework
 
         private static char GetRandomCharInternal(int minValue, int maxValue)
         {
-            return (char)GetRandomInt32Internal(minValue, maxValue);
+            return (char)GetRandomInt32Internal(minValue, maxValue + 1);
         }
 
         // Returns random int value (using the Random class)

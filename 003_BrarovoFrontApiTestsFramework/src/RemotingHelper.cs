@@ -33,8 +33,8 @@ namespace Brarovo.Front.Api.Tests.Framework
 
         public static IChannel CreateAndRegisterIpcChannel(string channelName, bool exclusiveAddressUse = false)
         {
-            var identifiedUser = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            var identifiedUserNative = identifiedUser.Translate(typeof(NTAccount));
+            var identifiedUser = WindowsIdentity.GetCurrent();
+            var identifiedUserNative = new NTAccount(identifiedUser.Name);
             IDictionary props = new Hashtable();
             props["name"] = channelName;
             props["portName"] = channelName;

@@ -53,6 +53,12 @@ namespace Brarovo.Front.Api.Tests.Framework.Tests
                 var from = new DateTime(2024, 1, 1, 12, 0, 0);
                 Assert.That(Rand.GetRandomDateTime(from, from.AddMinutes(3)), Is.InRange(from, from.AddMinutes(3)));
             }, 200);
+
+            var start = new DateTime(2024, 1, 1);
+            var dates = Enumerable.Range(0, 20).Select(_ => Rand.GetRandomDateTime(start, start.AddYears(10))).ToList();
+            Assert.That(dates, Is.All.InRange(start, start.AddYears(10)));
+            Assert.That(dates.Max() - dates.Min(), Is.GreaterThan(TimeSpan.FromDays(1)));
+            Assert.That(Enumerable.Range(0, 20).Max(_ => Rand.GetRandomDateTime().Year), Is.GreaterThan(1));
         }
 
         [Test]
