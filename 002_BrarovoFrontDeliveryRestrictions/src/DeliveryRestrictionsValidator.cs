@@ -89,8 +89,8 @@ namespace Brarovo.Front.DeliveryRestrictions
                                 DeliveryRestrictionsLocalResources.DeliveryTimeIsUnacceptable,
                                 controlDate.ToShortTimeString(), 
                                 TimeSpan.FromMinutes(deliveryDurationInMinutes).ToString(@"hh\:mm"),
-                                restrictions.DefaultFrom.ToTimeSpan().ToString(@"hh\:mm"),
-                                restrictions.DefaultTo.ToTimeSpan().ToString(@"hh\:mm")),
+                                restrictions.DefaultFrom?.ToTimeSpan().ToString(@"hh\:mm"),
+                                restrictions.DefaultTo?.ToTimeSpan().ToString(@"hh\:mm")),
                         deliveryDurationInMinutes);
             }
 
@@ -109,8 +109,8 @@ namespace Brarovo.Front.DeliveryRestrictions
                         DeliveryRestrictionsLocalResources.DeliveryTimeIsUnacceptableToRestrictionItem, 
                         controlDate.ToShortTimeString(),
                         TimeSpan.FromMinutes(deliveryDurationInMinutes).ToString(@"hh\:mm"),
-                        item.From.ToTimeSpan().ToString(@"hh\:mm"),
-                        item.To.ToTimeSpan().ToString(@"hh\:mm")),
+                        item.From?.ToTimeSpan().ToString(@"hh\:mm"),
+                        item.To?.ToTimeSpan().ToString(@"hh\:mm")),
                     deliveryDurationInMinutes);
         }
 
@@ -200,14 +200,12 @@ namespace Brarovo.Front.DeliveryRestrictions
             }
             if (restrictions.UseSameMinSum)
             {
-                // If DefaultMinSum is null, the comparison with a lifted decimal is false, so the
-                // order falls through to a reject with 0 shown as the minimum.
-                if (checkedSum >= restrictions.DefaultMinSum)
+                if (checkedSum >= restrictions.DefaultMinSum.GetValueOrDefault())
                 {
                     return CheckConditionResult.CreateAllow();
                 }
             }
-            else if (restrictionItem == null || checkedSum >= restrictionItem.MinSum)
+            else if (restrictionItem == null || checkedSum >= restrictionItem.MinSum.GetValueOrDefault())
             {
                 return CheckConditionResult.CreateAllow();
             }

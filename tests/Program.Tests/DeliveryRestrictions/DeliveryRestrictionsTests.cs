@@ -285,6 +285,12 @@ public sealed class DeliveryRestrictionsTests
         Assert.True(restrictions.FitToDate(null, Monday.AddHours(23.9), 0).Allow);
         Assert.Equal("A delivery that starts at 09:00 and takes 00:00 does not fit the delivery hours 10:00-00:00.",
             restrictions.FitToDate(null, Monday.AddHours(9), 0).Error);
+        restrictions.DefaultTo = null;
+        Assert.Equal("A delivery that starts at 09:00 and takes 00:00 does not fit the delivery hours 10:00-.",
+            restrictions.FitToDate(null, Monday.AddHours(9), 0).Error);
+        restrictions.UseSameWorkTimeInterval = false;
+        Assert.Equal("A delivery that starts at 21:00 and takes 00:00 does not fit the zone's delivery hours -20:00.",
+            restrictions.FitToDate(new DeliveryRestrictionItem { Zone = "N", To = new DayTime(20, 0) }, Monday.AddHours(21), 0).Error);
     }
 
     [Fact]
@@ -297,9 +303,10 @@ public sealed class DeliveryRestrictionsTests
         Assert.Equal("The order sum 25 is less than the zone's minimum sum 30.", restrictions.CheckMinSum(item, 25, true, 0).Error);
         Assert.True(restrictions.CheckMinSum(item, 25, false, 0).Allow);
         Assert.True(restrictions.CheckMinSum(null, 25, true, 0).Allow);
+        Assert.True(restrictions.CheckMinSum(new DeliveryRestrictionItem { Zone = "N" }, 25, true, 0).Allow);
 
         restrictions.UseSameMinSum = true;
-        Assert.Equal("The order sum 25 is less than the minimum sum 0.", restrictions.CheckMinSum(item, 25, true, 0).Error);
+        Assert.True(restrictions.CheckMinSum(item, 25, true, 0).Allow);
         restrictions.DefaultMinSum = 20;
         Assert.True(restrictions.CheckMinSum(item, 25, true, 0).Allow);
         var withoutSum = Order(restrictions, sum: 0);
