@@ -22,6 +22,8 @@ namespace IpcServiceFramework.Client
     {
         private readonly Dictionary<string, List<object>> _eventHandlers = new Dictionary<string, List<object>>();
 
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+
         /// <summary>
         /// A wrapper instance for e.g. TCP or named pipe streams.
         /// </summary>
@@ -547,24 +549,45 @@ namespace IpcServiceFramework.Client
                 await using(var writer = new IpcWriter(this._streamWrapper.Stream, _options.Serializer, true))
 #endif
             {
-                await writer.WriteAsync(request, cancellationToken).ConfigureAwait(false);
+                await _sendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await writer.WriteAsync(request, cancellationToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
             }
         }
 
         protected void RegisterHandler<T>(string eventName, Action<T> handler)
         {
-            List<object> handlers = _eventHandlers.ContainsKey(eventName) ? _eventHandlers[eventName] : new List<object>();
+            lock (_eventHandlers)
+            {
+                List<object> handlers = _eventHandlers.ContainsKey(eventName) ? _eventHandlers[eventName] : new List<object>();
 
-            handlers.Add(handler);
+                handlers.Add(handler);
 
-            this._eventHandlers[eventName] = handlers;
+                this._eventHandlers[eventName] = handlers;
+            }
         }
 
         private void InvokeActions<T>(string eventName, T argument, Type dataType)
         {
-            _options.ValueConverter.TryConvert(argument, dataType, out object convertedArgument);
+            if (!_options.ValueConverter.TryConvert(argument, dataType, out object convertedArgument))
+            {
+                _logger.LogError($"Unable to convert the argument of event '{eventName}' to '{dataType.Name}'.");
+                return;
+            }
 
-            if (_eventHandlers.TryGetValue(eventName, out var handler))
+            object[] handler;
+            lock (_eventHandlers)
+            {
+                handler = _eventHandlers.TryGetValue(eventName, out var handlers) ? handlers.ToArray() : null;
+            }
+
+            if (handler != null)
             {
                 foreach (var handlerPart in handler)
                 {
@@ -595,7 +618,14 @@ namespace IpcServiceFramework.Client
 
                     if (handlerPart is Delegate typedAction)
                     {
-                        typedAction.DynamicInvoke(convertedArgument);
+                        var handlerType = typedAction.GetType().GetGenericArguments()[0];
+                        if (!_options.ValueConverter.TryConvert(convertedArgument, handlerType, out object typedArgument))
+                        {
+                            _logger.LogError($"Unable to convert the argument of event '{eventName}' to '{handlerType.Name}'.");
+                            continue;
+                        }
+
+                        typedAction.DynamicInvoke(typedArgument);
                         continue;
                     }
 

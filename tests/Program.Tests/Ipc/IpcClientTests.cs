@@ -126,17 +126,21 @@ public sealed class IpcClientTests : IDisposable
         var typed = new TaskCompletionSource<int>();
         var text = new TaskCompletionSource<string>();
         var any = new TaskCompletionSource<object>();
+        var price = new TaskCompletionSource<decimal>();
         await client.SubscribeForEvent<ICalculator, int>("Counted", typed.SetResult);
         await client.SubscribeForEvent<ICalculator, string>("Said", text.SetResult);
         await client.SubscribeForEvent<ICalculator, object>("Measured", any.SetResult);
+        await client.SubscribeForEvent<ICalculator, decimal>("Priced", price.SetResult);
 
         await server.PublishAsync("Counted", 5);
         await server.PublishAsync("Said", "hello");
         await server.PublishAsync("Measured", new Reading("t1", 21.5));
+        await server.PublishAsync("Priced", 9.5);
 
         Assert.Equal(5, await typed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal("hello", await text.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(new Reading("t1", 21.5), await any.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(9.5m, await price.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(8, await client.InvokeAsync<ICalculator, int>(c => c.Add(4, 4), null));
     }
 
@@ -189,6 +193,9 @@ public sealed class IpcClientTests : IDisposable
         });
 
         Assert.Equal(12, await client.InvokeAsync<ICalculator, int>(c => c.Add(6, 6), null));
+        var texts = Enumerable.Range(0, 26).Select(i => new string((char)('a' + i), 200_000)).ToArray();
+        var echoes = await Task.WhenAll(texts.Select(t => Task.Run(() => client.InvokeAsync<ICalculator, string>(c => c.Echo(t), null))));
+        Assert.Equal(texts, echoes);
         Assert.Equal(13, await client.InvokeImmediateAsync<ICalculator, int>(c => c.Add(6, 7), null));
         Assert.Equal(new[] { certificate.GetCertHashString(), certificate.GetCertHashString() }, seen);
     }
