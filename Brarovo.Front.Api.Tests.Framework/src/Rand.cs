@@ -228,7 +228,7 @@ namespace Brarovo.Front.Api.Tests.Framework
         {
             var cyrilicBuilder = new StringBuilder();
             for (var i = 0; i < length; i++)
-                cyrilicBuilder.Append(GetRandomBool() ? GetRandomChar((int)'А', (int)'Я') : GetRandomChar((int)'а', (int)'я'));
+                cyrilicBuilder.Append(GetRandomBool() ? GetRandomChar('А', 'Я') : GetRandomChar('а', 'я'));
 
             return cyrilicBuilder.ToString();
         }
@@ -291,11 +291,11 @@ namespace Brarovo.Front.Api.Tests.Framework
             var intCount = GetRandomInt32Internal(0, maxIntSize + 1);
             var fractCount = GetRandomInt32Internal(0, maxFractSize + 1);
 
-            var int1 = GetRandomInt32Internal(0, (int)Math.Pow(10, intCount));
-            var int2 = GetRandomInt32Internal(0, (int)Math.Pow(10, fractCount));
+            var intPart = GetRandomInt32Internal(0, (int)Math.Pow(10, intCount));
+            var fractPart = GetRandomInt32Internal(0, (int)Math.Pow(10, fractCount));
 
             var fractMultiplier = Math.Pow(0.1, fractCount);
-            return int2 * fractMultiplier + int1;
+            return fractPart * fractMultiplier + intPart;
         }
 
         // Returns random bool value (using the Random class)
