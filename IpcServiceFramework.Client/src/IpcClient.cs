@@ -581,42 +581,42 @@ namespace IpcServiceFramework.Client
                 return;
             }
 
-            object[] handler;
+            object[] handlers;
             lock (_eventHandlers)
             {
-                handler = _eventHandlers.TryGetValue(eventName, out var handlers) ? handlers.ToArray() : null;
+                handlers = _eventHandlers.TryGetValue(eventName, out var registeredHandlers) ? registeredHandlers.ToArray() : null;
             }
 
-            if (handler != null)
+            if (handlers != null)
             {
-                foreach (var handlerPart in handler)
+                foreach (var handler in handlers)
                 {
-                    if (handlerPart is Action emptyAction)
+                    if (handler is Action emptyAction)
                     {
                         emptyAction();
                         continue;
                     }
 
-                    if (handlerPart is Action<T> action)
+                    if (handler is Action<T> action)
                     {
                         action((T)convertedArgument);
                         continue;
                     }
 
-                    if (handlerPart is Action<string> action2)
+                    if (handler is Action<string> stringAction)
                     {
-                        action2(convertedArgument as string);
+                        stringAction(convertedArgument as string);
 
                         continue;
                     }
 
-                    if (handlerPart is Action<object> action3)
+                    if (handler is Action<object> objectAction)
                     {
-                        action3(convertedArgument);
+                        objectAction(convertedArgument);
                         continue;
                     }
 
-                    if (handlerPart is Delegate typedAction)
+                    if (handler is Delegate typedAction)
                     {
                         var handlerType = typedAction.GetType().GetGenericArguments()[0];
                         if (!_options.ValueConverter.TryConvert(convertedArgument, handlerType, out object typedArgument))
