@@ -440,8 +440,7 @@ namespace Brarovo.Front.DeliveryRestrictions
 				return checkMinSumResult;
 			}
 
-			CheckConditionResult fitToDateResult = validator.FitToDate(restrictions, null, request.DeliveryDate, deliveryDuration);
-			return fitToDateResult;
+			return validator.FitToDate(restrictions, null, request.DeliveryDate, deliveryDuration);
 		}
 
 		[NotNull]
